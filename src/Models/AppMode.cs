@@ -1,0 +1,8 @@
+namespace SelneVo.Models;
+
+public enum AppMode
+{
+    Host,
+    Client,
+    Both,
+}

@@ -1,0 +1,11 @@
+namespace SelneVo.Models;
+
+public enum DeviceCategory
+{
+    Printer,
+    Scanner,
+    Biometric,
+    PlotterOrCutter,
+    SmartCardOrDongle,
+    Other,
+}

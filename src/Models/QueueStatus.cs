@@ -1,0 +1,10 @@
+namespace SelneVo.Models;
+
+public enum QueueStatus
+{
+    Queued,
+    Processing,
+    Completed,
+    Cancelled,
+    Failed,
+}
