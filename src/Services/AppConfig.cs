@@ -13,8 +13,8 @@ public sealed class AppConfig
 {
     private static readonly object FileGate = new();
 
-    /// <summary>The last selected sharing mode (defaults to Remote Desktop).</summary>
-    public ShareMode LastShareMode { get; set; } = ShareMode.RemoteDesktop;
+    /// <summary>The last selected sharing mode (defaults to RD Bridge).</summary>
+    public ShareMode LastShareMode { get; set; } = ShareMode.RdBridge;
     /// <summary>The last selected role (defaults to Host Share).</summary>
     public AppMode LastRole { get; set; } = AppMode.Host;
     /// <summary>The last saved password, or null if none.</summary>

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RalnoliaUsbShare.Models;
+using SelneVo.Models;
 
 namespace SelneVo.Services;
 

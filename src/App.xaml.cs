@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SelneVo;
+
+public partial class App : Application
+{
+}
