@@ -71,7 +71,7 @@ internal static class TestEnv
         throw new TimeoutException("Timed out waiting for " + what);
     }
 
-    public static void ResetSession() => File.Delete(SessionState.SessionPath);
+    public static void ResetSession() { if (File.Exists(SessionState.SessionPath)) File.Delete(SessionState.SessionPath); }
 }
 
 /// <summary>A process inside the test namespace; closing its input asks it to stop.</summary>
