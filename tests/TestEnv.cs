@@ -79,6 +79,7 @@ internal sealed class NamespaceProcess : IDisposable
 {
     private readonly Process _process;
     private readonly StringBuilder _output = new();
+    private int _stopWaitMs;
 
     public NamespaceProcess(string file, params string[] args)
     {
@@ -93,18 +94,18 @@ internal sealed class NamespaceProcess : IDisposable
 
     /// <summary>Starts the test assembly's peer program (see Peer) in the namespace.</summary>
     public static NamespaceProcess Peer(params string[] args) =>
-        new(Environment.ProcessPath!, new[] { typeof(Peer).Assembly.Location }.Concat(args).ToArray());
+        new(Environment.ProcessPath!, new[] { typeof(Peer).Assembly.Location }.Concat(args).ToArray()) { _stopWaitMs = 15000 };
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
     public Task WaitForOutputAsync(string text) =>
         TestEnv.WaitForAsync(() => Output.Contains(text) ? Output : null, $"'{text}' in: {Output}");
 
-    /// <summary>Asks the peer to stop and waits for it; kills what doesn't end.</summary>
+    /// <summary>Asks a peer to stop and waits for it; kills what doesn't end.</summary>
     public void Dispose()
     {
         try { _process.StandardInput.Close(); } catch { }
-        if (!_process.WaitForExit(15000)) _process.Kill(entireProcessTree: true);
+        if (!_process.WaitForExit(_stopWaitMs)) _process.Kill(entireProcessTree: true);
         _process.WaitForExit();
         _process.Dispose();
     }

@@ -55,7 +55,7 @@ public class UsbipCliTests
         {
             using TcpClient client = await server.AcceptTcpClientAsync();
             NetworkStream stream = client.GetStream();
-            await stream.ReadAsync(new byte[4096]);
+            await stream.ReadAtLeastAsync(new byte[4096], 1, throwOnEndOfStream: false);
             byte[] body = Encoding.ASCII.GetBytes("#!/bin/sh\ntouch installed\n");
             await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
             await stream.WriteAsync(body);
