@@ -34,7 +34,7 @@ internal static class UsbipCli
         public int? RunningProcessId { get; init; }
     }
 
-    public static string? FindUsbipd() => FindTool(@"usbipd-win", "usbipd.exe");
+    public static string? FindUsbipd() => FindTool("usbipd-win", "usbipd.exe");
     public static string? FindUsbipClient() => FindTool("USBip", "usbip.exe");
     public static bool IsUsbipdInstalled() => FindUsbipd() is not null;
     public static bool IsUsbipClientInstalled() => FindUsbipClient() is not null;
