@@ -19,9 +19,6 @@ internal sealed class ClientBridgeService : IDisposable
     public event Action<string>? Log;
     public event Action? HostsChanged;
 
-    /// <summary>The Host whose RD ports are forwarded now, or null.</summary>
-    public HostInfo? ForwardedHost { get; private set; }
-
     public IReadOnlyList<HostInfo> GetDiscoveredHosts() => _discovery.GetRdHosts();
 
     public async Task StartDiscoveryAsync()
@@ -81,7 +78,6 @@ internal sealed class ClientBridgeService : IDisposable
             await StopForwardingAsync();
             throw new InvalidOperationException("A local RD port could not be opened: " + ex.Message, ex);
         }
-        ForwardedHost = host;
         Log?.Invoke($"Forwarding 127.0.0.1:{string.Join(", ", host.RdPorts)} to {host.MachineName} ({host.IpAddress}).");
     }
 
@@ -128,7 +124,7 @@ internal sealed class ClientBridgeService : IDisposable
     public async Task<bool> StopForwardingAsync()
     {
         Task[] tasks = _tasks.ToArray();
-        bool wasForwarding = ForwardedHost is not null;
+        bool wasForwarding = _listeners.Count > 0;
         StopListeners();
         try { await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromSeconds(5)); } catch { }
         if (wasForwarding) Log?.Invoke("RD forwarding OFF; local RD ports are free.");
@@ -143,7 +139,6 @@ internal sealed class ClientBridgeService : IDisposable
         _tasks.Clear();
         _cts?.Dispose();
         _cts = null;
-        ForwardedHost = null;
     }
 
     /// <summary>Synchronous stop for process exit: ends forwarding and discovery.</summary>

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace SelneVo.Services;
@@ -21,8 +22,6 @@ internal sealed class HostBridgeService : IDisposable
 
     public event Action<string>? Log;
 
-    public bool IsRunning => _listener is not null;
-
     public async Task StartAsync(string pin)
     {
         if (!PairingAuth.IsValidPin(pin))
@@ -37,9 +36,11 @@ internal sealed class HostBridgeService : IDisposable
         Log?.Invoke($"RD Host ON: bridge TCP {BridgePort}; RD ports here: {(ports.Count > 0 ? string.Join(", ", ports) : "none listening yet")}.");
     }
 
+    /// <summary>The RD ports with a local listener, from one read of the listener table.</summary>
     private static IReadOnlyList<int> GetListeningRdPorts() =>
-        Enumerable.Range(RdPortScanner.FirstRdPort, RdPortScanner.LastRdPort - RdPortScanner.FirstRdPort + 1)
-            .Where(port => RdPortScanner.GetPortListenerInfo(port).InUse).ToList();
+        IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
+            .Select(e => e.Port).Where(p => p >= RdPortScanner.FirstRdPort && p <= RdPortScanner.LastRdPort)
+            .Distinct().Order().ToList();
 
     private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
     {

@@ -34,7 +34,7 @@ internal static class RdPortScanner
     /// <summary>True only when the port's listener is the IDEMIA L1 RD service executable.</summary>
     public static bool IsVerifiedIdemiaL1Listener(int port)
     {
-        int? pid = GetPortListenerInfo(port).ProcessId;
+        int? pid = FindListenerProcessId(port);
         if (pid is null) return false;
         try
         {

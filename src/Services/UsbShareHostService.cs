@@ -15,8 +15,6 @@ internal sealed class UsbShareHostService : IDisposable
     public SessionState Session { get; set; } = null!;
     public event Action<string>? Log;
 
-    public bool IsRunning => _announcing;
-
     public async Task StartAsync(ShareMode mode, CancellationToken ct = default)
     {
         if (mode is not (ShareMode.UsbMorpho or ShareMode.UsbAny))
