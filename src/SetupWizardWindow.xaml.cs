@@ -65,6 +65,8 @@ public partial class SetupWizardWindow : Window
             _busy = false;
             RunDiagnosticsButton.IsEnabled = true;
             CopyDiagnosticsButton.IsEnabled = !string.IsNullOrWhiteSpace(_lastDiagnosticReport);
+            InstallUsbipdButton.IsEnabled = !UsbipCli.IsUsbipdInstalled();
+            InstallUsbipWin2Button.IsEnabled = !UsbipCli.IsUsbipClientInstalled();
         }
     }
 

@@ -34,12 +34,22 @@ public class UsbSharingTests
                 var gone = new UsbHostInfo { MachineName = "peer", IpAddress = TestEnv.PeerIp, BusId = "3-1", DeviceName = "gone", VidPid = "" };
                 await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.UsbClient.AttachMultipleAsync(new[] { gone }));
                 lock (log) Assert.Contains($"Host {TestEnv.PeerIp} does not currently export bus 3-1.", log);
+                // A later host that is invalid stops the attach; the device attached before it stays on record for recovery.
+                var invalid = new UsbHostInfo { MachineName = "peer", IpAddress = "not-an-ip", BusId = "1-2", DeviceName = "bad", VidPid = "" };
+                await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.UsbClient.AttachMultipleAsync(new[] { found[0], invalid }));
+                Assert.Equal(found[0].BusId, Assert.Single(SessionState.Load().AttachedDevices).BusId);
 
                 await coordinator.UsbClient.AttachMultipleAsync(found);
                 Assert.Equal(new[] { "1-1", "1-2" }, SessionState.Load().AttachedDevices.Select(a => a.BusId).Order());
                 var ports = await UsbipCli.GetAttachedDevicesAsync(CancellationToken.None);
                 Assert.Equal(coordinator.Session.AttachedDevices.Select(a => a.Port).Order(), ports.Records.Select(r => r.Port).Order());
                 await TestEnv.WaitForAsync(() => coordinator.UsbClient.GetDiscoveredHosts().All(d => d.IsInUse) ? "" : null, "the devices shown in use");
+
+                // The monitored first device's port goes away: only its record is dropped.
+                int lost = coordinator.Session.AttachedDevices[0].Port;
+                await UsbipCli.DetachPortAsync(lost, CancellationToken.None);
+                await TestEnv.WaitForAsync(() => { lock (log) return log.Any(m => m.EndsWith($"no longer attached on port {lost}.")) ? "" : null; }, "the lost port reported");
+                Assert.NotEqual(lost, Assert.Single(SessionState.Load().AttachedDevices).Port);
 
                 Assert.True(await coordinator.ShutdownAllAsync());
                 Assert.False(File.Exists(SessionState.SessionPath));

@@ -164,7 +164,8 @@ internal sealed class LanDiscovery : IDisposable
             EnableBroadcast = true,
             Client = { ExclusiveAddressUse = true }
         };
-        udp.Client.Bind(new IPEndPoint(IPAddress.Any, bindDiscoveryPort ? DiscoveryPort : 0));
+        try { udp.Client.Bind(new IPEndPoint(IPAddress.Any, bindDiscoveryPort ? DiscoveryPort : 0)); }
+        catch { udp.Dispose(); throw; }
         return udp;
     }
 

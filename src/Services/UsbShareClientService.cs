@@ -114,6 +114,8 @@ internal sealed class UsbShareClientService : IDisposable
                 };
                 _attachedList.Add(record);
                 Session.AttachedDevices.Add(record);
+                Session.UsbClientAttached = true;
+                Session.Save();
                 Log?.Invoke($"Attached on owned port {port}. Device Manager check: {host.DeviceName}");
             }
             else
@@ -283,8 +285,20 @@ internal sealed class UsbShareClientService : IDisposable
             consecutiveMissing++;
             if (consecutiveMissing >= 2)
             {
-                // The exact recorded endpoint is no longer active.
-                ClearAttachment();
+                // The exact recorded endpoint is no longer active; the other attached devices keep their records.
+                _attachedList.RemoveAll(a => a.Port == expectedPort);
+                Session.AttachedDevices.RemoveAll(a => a.Port == expectedPort);
+                if (_attachedList.Count == 0)
+                    ClearAttachment();
+                else
+                {
+                    _attached = null;
+                    _attachedPort = null;
+                    Session.UsbClientPort = null;
+                    Session.UsbClientHostIp = null;
+                    Session.UsbClientBusId = null;
+                    Session.Save();
+                }
                 Log?.Invoke($"Remote USB {expectedHost}/{expectedBus} is no longer attached on port {expectedPort}.");
                 RaiseAttachmentHealth(false, "Remote USB connection was lost. The stale app-owned record was cleared; select the device and connect again when it is available.");
                 break;
