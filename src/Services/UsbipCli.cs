@@ -271,9 +271,9 @@ internal static class UsbipCli
         sb.AppendLine("usbipd-win (Host tool): " + await DescribeToolAsync(usbipd, ct));
         sb.AppendLine("usbip-win2 (Client tool): " + await DescribeToolAsync(usbip, ct));
         if (usbipd is not null)
-            sb.AppendLine("Host devices (usbipd list):").AppendLine((await RunAsync(usbipd, new[] { "list" }, false, ct, TimeSpan.FromSeconds(30))).Output);
+            sb.AppendLine("Host devices (usbipd list):").AppendLine((await RunToolAsync(usbipd, HostInstallHint, ct, false, "list")).Output);
         if (usbip is not null)
-            sb.AppendLine("Client attached ports (usbip port):").AppendLine((await RunAsync(usbip, new[] { "port" }, false, ct, TimeSpan.FromSeconds(30))).Output);
+            sb.AppendLine("Client attached ports (usbip port):").AppendLine((await RunToolAsync(usbip, ClientInstallHint, ct, false, "port")).Output);
         bool listening = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == UsbipPort);
         sb.AppendLine($"TCP {UsbipPort} listening on this PC: {(listening ? "yes" : "no")}");
         sb.AppendLine("LAN address: " + (LanDiscovery.GetLocalIpv4() ?? "none found"));
