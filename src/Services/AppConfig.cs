@@ -27,7 +27,7 @@ public sealed class AppConfig
     public bool FullTrustEnabled { get; set; } = false;
     public string? TrustedHostMachineName { get; set; }
     public string? TrustedHostIp { get; set; }
-    public int TrustedHostPort { get; set; } = 27000;
+    public int TrustedHostPort { get; set; } = HostBridgeService.BridgePort;
     public string? TrustedPassword { get; set; }
     /// <summary>Whether to automatically reconnect using the saved Full-Trust profile on app start.</summary>
     public bool AutoConnectOnLaunch { get; set; } = false;

@@ -33,7 +33,7 @@ internal sealed class ClientBridgeService : IDisposable
         {
             await _discovery.StartListeningAsync();
             _discoveryStarted = true;
-            Log?.Invoke("RD discovery ON (UDP 27001)…");
+            Log?.Invoke($"RD discovery ON (UDP {LanDiscovery.DiscoveryPort})…");
         }
         catch
         {

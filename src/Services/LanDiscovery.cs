@@ -10,7 +10,7 @@ internal sealed class LanDiscovery : IDisposable
 {
     private const string DiscoveryMagic = "RALNOLIA1";
     private const string UsbDiscoveryMagic = "TKRU";
-    private const int DiscoveryPort = 27001;
+    internal const int DiscoveryPort = 27001;
     private const int BridgeTcpPort = 27000;
 
     // Keyed by "ip:port" — multiple PCs can exist at the same IP on different ports
@@ -285,7 +285,7 @@ internal sealed class LanDiscovery : IDisposable
         if (sender.Address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(sender.Address) || !IsPrivateLanIpv4(sender.Address) || IsLocalAddress(sender.Address)) return null;
         if (parts[1].Length is < 1 or > 64) return null;
         int[] rdPorts = parts[4].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(p => int.TryParse(p, out int n) ? n : -1).Where(n => n is >= 11100 and <= 11120).ToArray();
+            .Select(p => int.TryParse(p, out int n) ? n : -1).Where(n => n is >= RdPortScanner.FirstRdPort and <= RdPortScanner.LastRdPort).ToArray();
         return new HostInfo { MachineName = parts[1], IpAddress = sender.Address.ToString(), BridgePort = port, RdPorts = rdPorts };
     }
 

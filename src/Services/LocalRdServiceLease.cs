@@ -21,10 +21,10 @@ internal static class LocalRdServiceLease
         Action<string>? log,
         CancellationToken ct)
     {
-        if (!ports.Contains(11100))
+        if (!ports.Contains(RdPortScanner.FirstRdPort))
             return;
 
-        var (inUse, procName, pid) = RdPortScanner.GetPortListenerInfo(11100);
+        var (inUse, procName, pid) = RdPortScanner.GetPortListenerInfo(RdPortScanner.FirstRdPort);
         if (!inUse)
             return;
 
@@ -37,7 +37,7 @@ internal static class LocalRdServiceLease
                 "A previous local IDEMIA RD restart is still pending. Retry from Cleanup & Restore.");
         }
 
-        if (RdPortScanner.IsVerifiedIdemiaL1Listener(11100) &&
+        if (RdPortScanner.IsVerifiedIdemiaL1Listener(RdPortScanner.FirstRdPort) &&
             IsExpectedServiceRegistration())
         {
             // ── Pause only the exact IDEMIA listener that actually owns port 11100 ───
@@ -57,7 +57,7 @@ internal static class LocalRdServiceLease
             session.Save();
             if (!stop.Ok && !stop.CompletionUncertain
                 && !UsbipCli.IsProcessRunning(stop.RunningProcessId)
-                && RdPortScanner.IsVerifiedIdemiaL1Listener(11100))
+                && RdPortScanner.IsVerifiedIdemiaL1Listener(RdPortScanner.FirstRdPort))
             {
                 throw new InvalidOperationException(
                     "IDEMIA L1 RD service stop/UAC failed: " + stop.Output);
@@ -83,9 +83,9 @@ internal static class LocalRdServiceLease
 
         throw new InvalidOperationException(
             $"Port 11100 is in use on this PC by {who}.\n\n" +
-            $"To use RD Client mode:\n" +
-            $"1. Right-click SelneVo and choose 'Run as administrator', OR\n" +
-            $"2. Open Services.msc and stop the local RD service temporarily.");
+            "To use RD Client mode:\n" +
+            "1. Right-click SelneVo and choose 'Run as administrator', OR\n" +
+            "2. Open Services.msc and stop the local RD service temporarily.");
     }
 
     public static async Task<bool> RestoreIfNeededAsync(
@@ -110,7 +110,7 @@ internal static class LocalRdServiceLease
             return false;
         }
 
-        if (RdPortScanner.IsVerifiedIdemiaL1Listener(11100))
+        if (RdPortScanner.IsVerifiedIdemiaL1Listener(RdPortScanner.FirstRdPort))
         {
             ClearRestartRecord(session);
             log?.Invoke("Local IDEMIA L1 RD service already running — restore verified.");
@@ -171,12 +171,12 @@ internal static class LocalRdServiceLease
         while (DateTime.UtcNow < deadline)
         {
             ct.ThrowIfCancellationRequested();
-            if (RdPortScanner.IsVerifiedIdemiaL1Listener(11100) == expectedRunning)
+            if (RdPortScanner.IsVerifiedIdemiaL1Listener(RdPortScanner.FirstRdPort) == expectedRunning)
                 return true;
             await Task.Delay(250, ct);
         }
 
-        return RdPortScanner.IsVerifiedIdemiaL1Listener(11100) == expectedRunning;
+        return RdPortScanner.IsVerifiedIdemiaL1Listener(RdPortScanner.FirstRdPort) == expectedRunning;
     }
 
     private static bool IsExpectedServiceRegistration()

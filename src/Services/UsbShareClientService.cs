@@ -48,7 +48,7 @@ internal sealed class UsbShareClientService : IDisposable
         {
             await _discovery.StartListeningAsync();
             _discoveryStarted = true;
-            Log?.Invoke($"USB discovery ON (UDP {27001})…");
+            Log?.Invoke($"USB discovery ON (UDP {LanDiscovery.DiscoveryPort})…");
         }
         catch
         {
@@ -87,7 +87,7 @@ internal sealed class UsbShareClientService : IDisposable
         {
             if (!UsbipCli.IsValidHostIp(host.IpAddress) || !UsbipCli.IsValidBusId(host.BusId))
                 throw new InvalidOperationException($"The selected USB Host details are invalid ({host.Display}).");
-            Log?.Invoke($"Checking USB/IP Host {host.IpAddress}:{3240} for {host.BusId}…");
+            Log?.Invoke($"Checking USB/IP Host {host.IpAddress}:{UsbipCli.UsbipPort} for {host.BusId}…");
             var test = await UsbipCli.TestUsbipHostAsync(host.IpAddress, ct);
             if (!test.Ok)
             {
