@@ -120,8 +120,8 @@ internal static class PairingAuth
     public static bool IsValidSecret(string? secret)
     {
         if (string.IsNullOrWhiteSpace(secret)) return false;
-        var t = secret.Trim().Length;
-        return t >= 4 && t <= ProofSize;
+        var length = secret.Trim().Length;
+        return length >= 4 && length <= 32;
     }
 
     /// <summary>Validates the Password / PIN secret.</summary>

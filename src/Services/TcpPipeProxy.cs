@@ -15,7 +15,7 @@ internal static class TcpPipeProxy
 
         Task t1 = CopyAsync(a, b, linked.Token);
         Task t2 = CopyAsync(b, a, linked.Token);
-        Task done = await Task.WhenAny(t1, t2);
+        await Task.WhenAny(t1, t2);
         // Stop the other direction as soon as one side ends, so one closed connection tears down
         // both.
         linked.Cancel();
