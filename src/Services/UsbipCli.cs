@@ -94,15 +94,16 @@ internal static class UsbipCli
         {
             Task<string> stdout = prompt ? Task.FromResult("") : process.StandardOutput.ReadToEndAsync(CancellationToken.None);
             Task<string> stderr = prompt ? Task.FromResult("") : process.StandardError.ReadToEndAsync(CancellationToken.None);
+            TimeSpan limit = timeout ?? TimeSpan.FromMinutes(2);
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            wait.CancelAfter(timeout ?? TimeSpan.FromMinutes(2));
+            wait.CancelAfter(limit);
             try
             {
                 await process.WaitForExitAsync(wait.Token);
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                return new CliRunResult(false, $"{Path.GetFileName(file)} did not finish within {(timeout ?? TimeSpan.FromMinutes(2)).TotalSeconds:0} s.", true)
+                return new CliRunResult(false, $"{Path.GetFileName(file)} did not finish within {limit.TotalSeconds:0} s.", true)
                 {
                     RunningProcessId = process.Id
                 };
@@ -154,11 +155,8 @@ internal static class UsbipCli
         }
     }
 
-    public static async Task<(bool Ok, string Output)> ListRemoteAsync(string hostIp, CancellationToken ct)
-    {
-        var r = await RunToolAsync(FindUsbipClient(), ClientInstallHint, ct, false, "list", "-r", hostIp);
-        return (r.Ok, r.Output);
-    }
+    public static Task<CliRunResult> ListRemoteAsync(string hostIp, CancellationToken ct) =>
+        RunToolAsync(FindUsbipClient(), ClientInstallHint, ct, false, "list", "-r", hostIp);
 
     /// <summary>True when a "usbip list -r" output exports the bus id.</summary>
     public static bool RemoteListContainsBus(string output, string busId) =>
@@ -172,11 +170,8 @@ internal static class UsbipCli
         return (port is not null, port, r.Output);
     }
 
-    public static async Task<(bool Ok, string Output)> DetachPortAsync(int port, CancellationToken ct)
-    {
-        var r = await RunToolAsync(FindUsbipClient(), ClientInstallHint, ct, false, "detach", "-p", port.ToString());
-        return (r.Ok, r.Output);
-    }
+    public static Task<CliRunResult> DetachPortAsync(int port, CancellationToken ct) =>
+        RunToolAsync(FindUsbipClient(), ClientInstallHint, ct, false, "detach", "-p", port.ToString());
 
     /// <summary>
     /// The ports "usbip port" lists. A port whose remote address can't be read is active but has
